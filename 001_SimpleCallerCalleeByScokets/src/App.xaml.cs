@@ -1,0 +1,7 @@
+namespace SimpleCallerCalleeByScokets {
+    /// <summary>
+    /// App.xaml etkileşim mantığı
+    /// </summary>
+    public partial class App {
+    }
+}

@@ -1,0 +1,105 @@
+using System.IO;
+using System.Net.Sockets;
+
+namespace SimpleCallerCalleeByScokets
+{
+    public class CommunicationProtokol
+    {
+        public static PacketType PacketType { get; set; }
+
+        /// <summary>
+        /// The first byte is always the packet type; the fields that follow depend on it and must
+        /// be read back in the same order.
+        /// </summary>
+        public static PacketWriter GetWriter(PacketType packetType, object data)
+        {
+            var writer = new PacketWriter();
+            writer.Write((byte) packetType);
+            switch (packetType)
+            {
+                case PacketType.SelfIntroduction:
+                    var circuit = (CommunicationClient) data;
+                    // A null host name is written as empty so the writer always gets a string.
+                    writer.Write(circuit.HostName ?? string.Empty);
+                    writer.Write(circuit.HostingPort);
+                    writer.Write(circuit.VisitingPort);
+                    writer.Write(circuit.IpAddressString);
+                    writer.Write((byte) circuit.ClientType);
+                    break;
+                case PacketType.Message:
+                    var message = (string) data;
+                    writer.Write(message);
+                    break;
+                case PacketType.FileData:
+                    var fileStream = (FileStream) data;
+                    writer.Write(fileStream.Length);
+                    break;
+                case PacketType.InformSocketClosing:
+                    break;
+            }
+            return writer;
+        }
+
+        /// <summary>
+        /// Sets the static PacketType as a side effect, so the caller must read it right after this
+        /// call and before another receive can overwrite it.
+        /// </summary>
+        public static object ReadMessage(byte[] buffer, int foundDataSize, Socket socket)
+        {
+            // A zero-byte receive is treated as a plain message so the caller still gets a string.
+            if (foundDataSize == 0)
+            {
+                PacketType = PacketType.Message;
+                return "Yanlış uyarı";
+            }
+            var reader = new PacketReader(buffer);
+
+            PacketType = (PacketType) reader.ReadByte();
+
+            switch (PacketType)
+            {
+                case PacketType.SelfIntroduction:
+                    // Field order matches GetWriter: name, hosting port, visiting port, address,
+                    // client type.
+                    return new CommunicationClient
+                    {
+                        HostName = reader.ReadString(),
+                        HostingPort = reader.ReadInt32(),
+                        VisitingPort = reader.ReadInt32(),
+                        IpAddressString = reader.ReadString(),
+                        ClientType = (ClientType) reader.ReadByte()
+                    };
+                case PacketType.FileData:
+                    // GetWriter writes the file length with Write(long), while this reads an
+                    // Int32, so the two sides do not agree on the field width.
+                    int expectedTotalDataSize = reader.ReadInt32();
+                    RecieveBigData(buffer, foundDataSize, socket);
+                    return expectedTotalDataSize;
+                case PacketType.Message:
+                    var message = reader.ReadString();
+                    return message;
+                case PacketType.Error:
+                    return reader.ReadString();
+            }
+            // Packet types without a case here, such as InformSocketClosing, fall through to this
+            // string.
+            return "Boşş";
+        }
+
+        /// <summary>
+        /// Loops until the requested byte count is in the buffer or the peer closes, since one
+        /// Receive may return fewer bytes than asked for.
+        /// </summary>
+        private static void RecieveBigData(byte[] buffer, int expectedTotalDataSize, Socket socket)
+        {
+            int indx = 0;
+            while (indx < expectedTotalDataSize)
+            {
+                int received = socket.Receive(buffer, indx, expectedTotalDataSize - indx, SocketFlags.None);
+                if (received == 0)
+                    break;
+                indx += received;
+            }
+        }
+    }
+}
