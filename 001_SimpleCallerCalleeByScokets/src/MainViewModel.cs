@@ -9,7 +9,7 @@ using System.Windows;
 using FileTransfer11;
 using SimpleCallerCalleeByScokets.Annotations;
 
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace SimpleCallerCalleeByScokets

@@ -48,8 +48,6 @@ namespace SocketTests
         }
 
         [Test]
-        [ExpectedException(typeof(InvalidOperationException),
-            ExpectedMessage = "You must call the Listen method before performing this operation.")]
         public void Async_BeginAccept_WithoutCallingListen_ThrowsError()
         {
             using (var socket = NewSocket())
@@ -57,8 +55,10 @@ namespace SocketTests
                 socket.Bind(new IPEndPoint(_ipAddress, 2222));
 
                 // Throws here because Listen was not called; the expected message is the
-                // framework's English text.
-                socket.BeginAccept(OnAcceptedCallback, socket);
+                // framework's English text, and Mono's own text under Mono.
+                var ex = Assert.Throws<InvalidOperationException>(() => socket.BeginAccept(OnAcceptedCallback, socket));
+                Assert.That(ex.Message, Is.EqualTo("You must call the Listen method before performing this operation.")
+                    .Or.EqualTo("Operation is not valid due to the current state of the object."));
             }
         }
 

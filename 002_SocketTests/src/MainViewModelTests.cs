@@ -1,0 +1,19 @@
+using NUnit.Framework;
+using SimpleCallerCalleeByScokets;
+
+namespace SocketTests
+{
+    [TestFixture]
+    public class MainViewModelTests
+    {
+        [Test]
+        public void BeforeGoOnline_OnlyGoOnlineCanExecute()
+        {
+            var viewModel = new MainViewModel();
+
+            Assert.IsTrue(viewModel.GoOnlineCommand.CanExecute(null));
+            Assert.IsFalse(viewModel.GoOfflineCommand.CanExecute(null));
+            Assert.IsFalse(viewModel.ConnectCommand.CanExecute(null));
+        }
+    }
+}
