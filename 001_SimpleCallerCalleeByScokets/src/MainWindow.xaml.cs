@@ -13,7 +13,7 @@ namespace SimpleCallerCalleeByScokets
         {
             InitializeComponent();
             // The view model is created here rather than through the locator, so the window and
-            // ViewModelLocator.Main use different types.
+            // ViewModelLocator.Main hold different instances of the same type.
             MainViewModel = new MainViewModel();
             DataContext = MainViewModel;
         }

@@ -15,5 +15,13 @@ namespace SocketTests
             Assert.IsFalse(viewModel.GoOfflineCommand.CanExecute(null));
             Assert.IsFalse(viewModel.ConnectCommand.CanExecute(null));
         }
+
+        [Test]
+        public void Locator_HandsOutTheWindowsViewModel()
+        {
+            MainViewModel viewModel = new SimpleCallerCalleeByScokets.ViewModel.ViewModelLocator().Main;
+
+            Assert.IsTrue(viewModel.GoOnlineCommand.CanExecute(null));
+        }
     }
 }

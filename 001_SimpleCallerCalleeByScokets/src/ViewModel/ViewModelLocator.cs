@@ -13,15 +13,15 @@ namespace SimpleCallerCalleeByScokets.ViewModel
         {
             ServiceLocator.SetLocatorProvider(() => SimpleIoc.Default);
   
-            SimpleIoc.Default.Register<MainViewModel>();
+            SimpleIoc.Default.Register<SimpleCallerCalleeByScokets.MainViewModel>();
         }
 
-        public MainViewModel Main
+        public SimpleCallerCalleeByScokets.MainViewModel Main
         {
             get
             {
                 // SimpleIoc returns the same registered instance on each call by default.
-                return ServiceLocator.Current.GetInstance<MainViewModel>();
+                return ServiceLocator.Current.GetInstance<SimpleCallerCalleeByScokets.MainViewModel>();
             }
         }
 
