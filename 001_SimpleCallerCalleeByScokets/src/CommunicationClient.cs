@@ -348,9 +348,10 @@ namespace SimpleCallerCalleeByScokets
                         break;
                 }
                 ReceivedSentMessages.Add("OnReceiveCallBack");
-                // Receiving starts again after each packet; an exception stops further receives on
-                // this socket.
-                socket.BeginReceive(buffer, 0, buffer.Length,
+                // Receiving starts again after each packet; a receive of 0 bytes (the peer has
+                // closed) or an exception stops further receives on this socket.
+                if (foundDataSize > 0)
+                    socket.BeginReceive(buffer, 0, buffer.Length,
               SocketFlags.None, OnReceiveCallBack, socket);
             }
 
