@@ -156,12 +156,6 @@ namespace SimpleCallerCalleeByScokets
         {
             PortRandomizer = new Random();
         }
-        /// <summary>
-        /// One buffer serves every socket, so overlapping receives on different sockets can
-        /// overwrite each other's data.
-        /// </summary>
-        private byte[] buffer = new byte[1024];
-
         /// <summary>Communication Client for Socket to Socket, machine to machine communication</summary>
         public CommunicationClient()
         {
@@ -237,9 +231,11 @@ namespace SimpleCallerCalleeByScokets
             IsListening = false;
             ShutDownSocket(HostingSocket);
             ShutDownSocket(VisitingSocket);
+            HostedClients.ToList().ForEach(ShutDownSocket);
+            VisitedClients.ToList().ForEach(ShutDownSocket);
             // Clears the log together with the connections, so the previous session's history is
             // lost.
-            ReceivedSentMessages.Clear();
+            lock (_Lock1) ReceivedSentMessages.Clear();
         }
 
         /// <summary>
@@ -284,8 +280,9 @@ namespace SimpleCallerCalleeByScokets
         #region ACCEPTING, CONNECTING
         private void OnCallAcceptedCallback(IAsyncResult ar)
         {
-            // An accept completing after StopListening is dropped without calling EndAccept.
-            if (!IsListening) return;
+            // An accept completing after StopListening, or on a listening socket that a later
+            // start replaced, is dropped without calling EndAccept.
+            if (!IsListening || ar.AsyncState != HostingSocket) return;
 
             var socket = (Socket)ar.AsyncState;
 
@@ -293,38 +290,47 @@ namespace SimpleCallerCalleeByScokets
 
             HostedClients.Add(receivingSocket);
 
+            var buffer = new byte[1024];
             receivingSocket.BeginReceive(buffer, 0, buffer.Length,
-                                         SocketFlags.None, OnReceiveCallBack, receivingSocket);
+                                         SocketFlags.None, result => OnReceiveCallBack(result, buffer), receivingSocket);
 
             // Posts the next accept so that further peers can connect.
             ListenToAcceptNewClients();
 
-            ReceivedSentMessages.Add("OnCallAcceptedCallback");
+            lock (_Lock1) ReceivedSentMessages.Add("OnCallAcceptedCallback");
         }
 
         private void OnConnectedCallback(IAsyncResult ar)
         {
             var connectingSocket = (Socket)ar.AsyncState;
+            try
+            {
+                connectingSocket.EndConnect(ar);
+                VisitedClients.Add(connectingSocket);
+                var buffer = new byte[1024];
+                connectingSocket.BeginReceive(buffer, 0, buffer.Length,
+                                              SocketFlags.None,
+                                              result => OnReceiveCallBack(result, buffer), connectingSocket);
 
-            connectingSocket.EndConnect(ar);
-            VisitedClients.Add(connectingSocket);
-            connectingSocket.BeginReceive(buffer, 0, buffer.Length,
-                                          SocketFlags.None,
-                                          OnReceiveCallBack, connectingSocket);
-
-            // Introduces this machine to the host right after connecting, so the host sees the
-            // name and address.
-            SendMessageToRemote(connectingSocket, PacketType.SelfIntroduction, this);
-            ReceivedSentMessages.Add("OnConnectedCallback");
+                // Introduces this machine to the host right after connecting, so the host sees the
+                // name and address.
+                SendMessageToRemote(connectingSocket, PacketType.SelfIntroduction, this);
+                lock (_Lock1) ReceivedSentMessages.Add("OnConnectedCallback");
+            }
+            catch (System.Exception ex)
+            {
+                // A refused or unreachable connection is written to the message list, as in
+                // OnReceiveCallBack, since an exception here would end the process.
+                lock (_Lock1) ReceivedSentMessages.Add(ex.Message);
+            }
         }
         #endregion
 
-        private void OnReceiveCallBack(IAsyncResult ar)
+        private void OnReceiveCallBack(IAsyncResult ar, byte[] buffer)
         {
+            var socket = (Socket)ar.AsyncState;
             try
             {
-                var socket = (Socket)ar.AsyncState;
-
                 int foundDataSize = socket.EndReceive(ar);
                 // ReadMessage stores the packet type in a static field, which is read by the
                 // switch below.
@@ -332,35 +338,41 @@ namespace SimpleCallerCalleeByScokets
                 switch (CommunicationProtokol.PacketType)
                 {
                     case PacketType.Message:
-                        ReceivedSentMessages.Add((string)message);
+                        lock (_Lock1) ReceivedSentMessages.Add((string)message);
                         break;
                     case PacketType.Error:
-                        ReceivedSentMessages.Add((string)message);
+                        lock (_Lock1) ReceivedSentMessages.Add((string)message);
                         break;
                     case PacketType.SelfIntroduction:
                         var newclient = (CommunicationClient)message;
-                        ReceivedSentMessages.Add(newclient.HostName + " " + newclient.IpAddressString);
+                        lock (_Lock1) ReceivedSentMessages.Add(newclient.HostName + " " + newclient.IpAddressString);
                         break;
                     case PacketType.InformSocketClosing:
-                        ReceivedSentMessages.Add("Informed SocketClosing");
+                        lock (_Lock1) ReceivedSentMessages.Add("Informed SocketClosing");
                         VisitedClients.Remove(socket);
                         HostedClients.Remove(socket);
                         break;
                 }
-                ReceivedSentMessages.Add("OnReceiveCallBack");
-                // Receiving starts again after each packet; a receive of 0 bytes (the peer has
-                // closed) or an exception stops further receives on this socket.
+                lock (_Lock1) ReceivedSentMessages.Add("OnReceiveCallBack");
+                // Receiving starts again after each packet; after a receive of 0 bytes (the peer
+                // has closed) or an exception the socket is closed and taken off both lists.
                 if (foundDataSize > 0)
+                {
                     socket.BeginReceive(buffer, 0, buffer.Length,
-              SocketFlags.None, OnReceiveCallBack, socket);
+              SocketFlags.None, result => OnReceiveCallBack(result, buffer), socket);
+                    return;
+                }
             }
 
             catch (System.Exception ex)
             {
                 // Errors are written to the message list instead of being thrown, because this
                 // runs on a callback thread.
-                ReceivedSentMessages.Add(ex.Message);
+                lock (_Lock1) ReceivedSentMessages.Add(ex.Message);
             }
+            socket.Close();
+            VisitedClients.Remove(socket);
+            HostedClients.Remove(socket);
         }
 
         public void SendMessageToRemote(Socket clientSocket, PacketType packetType, object data)

@@ -5,6 +5,10 @@ namespace SimpleCallerCalleeByScokets
 {
     public class CommunicationProtokol
     {
+        /// <summary>
+        /// One value per thread, so receives on different sockets don't overwrite each other's.
+        /// </summary>
+        [field: System.ThreadStatic]
         public static PacketType PacketType { get; set; }
 
         /// <summary>
@@ -42,7 +46,7 @@ namespace SimpleCallerCalleeByScokets
 
         /// <summary>
         /// Sets the static PacketType as a side effect, so the caller must read it right after this
-        /// call and before another receive can overwrite it.
+        /// call, on the same thread.
         /// </summary>
         public static object ReadMessage(byte[] buffer, int foundDataSize, Socket socket)
         {
@@ -70,9 +74,8 @@ namespace SimpleCallerCalleeByScokets
                         ClientType = (ClientType) reader.ReadByte()
                     };
                 case PacketType.FileData:
-                    // GetWriter writes the file length with Write(long), while this reads an
-                    // Int32, so the two sides do not agree on the field width.
-                    int expectedTotalDataSize = reader.ReadInt32();
+                    // GetWriter writes the file length with Write(long).
+                    long expectedTotalDataSize = reader.ReadInt64();
                     RecieveBigData(buffer, foundDataSize, socket);
                     return expectedTotalDataSize;
                 case PacketType.Message:

@@ -45,6 +45,9 @@ namespace SimpleCallerCalleeByScokets
                 if (Equals(value, _thisMachine)) return;
                 _thisMachine = value;
                 RaisePropertyChanged();
+                // DelegateCommand does not requery by itself, so the send buttons are told here.
+                SendMessageToClientsCommand.RaiseCanExecuteChanged();
+                SendMessageToAll.RaiseCanExecuteChanged();
             }
         }
 
@@ -164,14 +167,13 @@ namespace SimpleCallerCalleeByScokets
                 () => ThisMachine.ConnectTo(TargetIdString, TargetPort),
                 () => ThisMachine != null && !string.IsNullOrEmpty(TargetIdString)
                   );
-            // Throws if run before GoOnline, because ThisMachine is null and no canExecute guard
-            // is given.
-            SendMessageToClientsCommand = new DelegateCommand((o) => ThisMachine.SendMessageToClients(MessageText));
+            // Both sends need a client, so they are enabled only after the first GoOnline.
+            SendMessageToClientsCommand = new DelegateCommand((o) => ThisMachine.SendMessageToClients(MessageText), o => ThisMachine != null);
             SendMessageToAll = new DelegateCommand(param =>
             {
                 ThisMachine.SendMessageToHosts(MessageText);
                 ThisMachine.SendMessageToClients(MessageText);
-            });
+            }, param => ThisMachine != null);
             // Uses the first IPv4 address found for localhost; First throws if none exists.
             var currentIpAdress =
                     Dns.GetHostAddresses("localhost")

@@ -1,3 +1,4 @@
+using System.Threading;
 using NUnit.Framework;
 using SimpleCallerCalleeByScokets;
 
@@ -16,6 +17,17 @@ namespace SocketTests
         public void Message_WrittenAndReadBack_GivesSameTextAndType()
         {
             Assert.AreEqual("Merhaba dünya", WriteAndRead(PacketType.Message, "Merhaba dünya"));
+            Assert.AreEqual(PacketType.Message, CommunicationProtokol.PacketType);
+        }
+
+        [Test]
+        public void PacketType_ReadOnAnotherSocketsThread_LeavesThisThreadsType()
+        {
+            WriteAndRead(PacketType.Message, "Merhaba");
+            var otherSocketsThread = new Thread(() => WriteAndRead(PacketType.InformSocketClosing, null));
+            otherSocketsThread.Start();
+            otherSocketsThread.Join();
+
             Assert.AreEqual(PacketType.Message, CommunicationProtokol.PacketType);
         }
 

@@ -14,6 +14,8 @@ namespace SocketTests
             Assert.IsTrue(viewModel.GoOnlineCommand.CanExecute(null));
             Assert.IsFalse(viewModel.GoOfflineCommand.CanExecute(null));
             Assert.IsFalse(viewModel.ConnectCommand.CanExecute(null));
+            Assert.IsFalse(viewModel.SendMessageToClientsCommand.CanExecute(null));
+            Assert.IsFalse(viewModel.SendMessageToAll.CanExecute(null));
         }
 
         [Test]

@@ -26,8 +26,9 @@ namespace SocketTests
         private void LogToConsole(Socket socket, [CallerMemberName] string caller = "")
         {
             // Post-increments the shared counter, so each logged callback also counts toward the
-            // total the connect test checks.
-            Console.WriteLine("[{0}]{1}-CallOrder:{2}_on {3}", caller, socket.RemoteEndPoint, _calledCallbackCount++, DateTime.Now.ToString("hh:mm:ss.fff tt"));
+            // total the connect test checks; Interlocked, as the callbacks run at once on pool
+            // threads.
+            Console.WriteLine("[{0}]{1}-CallOrder:{2}_on {3}", caller, socket.RemoteEndPoint, Interlocked.Increment(ref _calledCallbackCount) - 1, DateTime.Now.ToString("hh:mm:ss.fff tt"));
         }
 
         private void ResetCallbackStatus()
@@ -90,9 +91,9 @@ namespace SocketTests
 
                 using (var socketConnecting = NewSocket())
                 {
-                    // Binding the client to a fixed port makes a second run fail if the previous
-                    // connection still holds that port.
-                    socketConnecting.Bind(new IPEndPoint(_ipAddress, 3333));
+                    // Port 0 lets the system pick a free port, so a second run isn't refused by the
+                    // previous connection's port, still in TIME_WAIT.
+                    socketConnecting.Bind(new IPEndPoint(_ipAddress, 0));
 
                     Assert.IsFalse(socket.Connected);
                     Assert.IsFalse(socketConnecting.Connected);
@@ -127,7 +128,16 @@ namespace SocketTests
         {
             var socket = (Socket)ar.AsyncState;
 
-            var socketReceived = socket.EndAccept(ar);
+            Socket socketReceived;
+            try
+            {
+                socketReceived = socket.EndAccept(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                // The test disposed the listening socket while the accept was pending.
+                return;
+            }
 
             var buffer = new byte[1024];
             // Starts a receive on the accepted socket so the test can prove no data-received
