@@ -160,9 +160,9 @@ namespace SimpleCallerCalleeByScokets
         public CommunicationClient()
         {
             ReceivedSentMessages = new AsyncObservableCollection<string>();
-            // Lets WPF read the collection under _Lock1 when changes come from socket callback
-            // threads.
-            BindingOperations.EnableCollectionSynchronization(ReceivedSentMessages,_Lock1);
+            // Lets WPF read the collection under _receivedSentMessagesLock when changes come from
+            // socket callback threads.
+            BindingOperations.EnableCollectionSynchronization(ReceivedSentMessages,_receivedSentMessagesLock);
             ClientType = ClientType.NormalClient;
             HostName = "İsimsiz";
         }
@@ -195,8 +195,8 @@ namespace SimpleCallerCalleeByScokets
         {
             HostedClients = new AsyncObservableCollection<Socket>();
             VisitedClients = new AsyncObservableCollection<Socket>();
-            BindingOperations.EnableCollectionSynchronization(HostedClients, _Lock2);
-            BindingOperations.EnableCollectionSynchronization(VisitedClients, _Lock3);
+            BindingOperations.EnableCollectionSynchronization(HostedClients, _hostedClientsLock);
+            BindingOperations.EnableCollectionSynchronization(VisitedClients, _visitedClientsLock);
             HostingSocket = ReNewSocket(IpAddress, HostingPort);
             VisitingSocket = ReNewSocket(IpAddress, VisitingPort);
         }
@@ -235,7 +235,7 @@ namespace SimpleCallerCalleeByScokets
             VisitedClients.ToList().ForEach(ShutDownSocket);
             // Clears the log together with the connections, so the previous session's history is
             // lost.
-            lock (_Lock1) ReceivedSentMessages.Clear();
+            lock (_receivedSentMessagesLock) ReceivedSentMessages.Clear();
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ namespace SimpleCallerCalleeByScokets
             // Posts the next accept so that further peers can connect.
             ListenToAcceptNewClients();
 
-            lock (_Lock1) ReceivedSentMessages.Add("OnCallAcceptedCallback");
+            lock (_receivedSentMessagesLock) ReceivedSentMessages.Add("OnCallAcceptedCallback");
         }
 
         private void OnConnectedCallback(IAsyncResult ar)
@@ -315,13 +315,13 @@ namespace SimpleCallerCalleeByScokets
                 // Introduces this machine to the host right after connecting, so the host sees the
                 // name and address.
                 SendMessageToRemote(connectingSocket, PacketType.SelfIntroduction, this);
-                lock (_Lock1) ReceivedSentMessages.Add("OnConnectedCallback");
+                lock (_receivedSentMessagesLock) ReceivedSentMessages.Add("OnConnectedCallback");
             }
             catch (System.Exception ex)
             {
                 // A refused or unreachable connection is written to the message list, as in
                 // OnReceiveCallBack, since an exception here would end the process.
-                lock (_Lock1) ReceivedSentMessages.Add(ex.Message);
+                lock (_receivedSentMessagesLock) ReceivedSentMessages.Add(ex.Message);
             }
         }
         #endregion
@@ -338,22 +338,22 @@ namespace SimpleCallerCalleeByScokets
                 switch (CommunicationProtokol.PacketType)
                 {
                     case PacketType.Message:
-                        lock (_Lock1) ReceivedSentMessages.Add((string)message);
+                        lock (_receivedSentMessagesLock) ReceivedSentMessages.Add((string)message);
                         break;
                     case PacketType.Error:
-                        lock (_Lock1) ReceivedSentMessages.Add((string)message);
+                        lock (_receivedSentMessagesLock) ReceivedSentMessages.Add((string)message);
                         break;
                     case PacketType.SelfIntroduction:
                         var newclient = (CommunicationClient)message;
-                        lock (_Lock1) ReceivedSentMessages.Add(newclient.HostName + " " + newclient.IpAddressString);
+                        lock (_receivedSentMessagesLock) ReceivedSentMessages.Add(newclient.HostName + " " + newclient.IpAddressString);
                         break;
                     case PacketType.InformSocketClosing:
-                        lock (_Lock1) ReceivedSentMessages.Add("Informed SocketClosing");
+                        lock (_receivedSentMessagesLock) ReceivedSentMessages.Add("Informed SocketClosing");
                         VisitedClients.Remove(socket);
                         HostedClients.Remove(socket);
                         break;
                 }
-                lock (_Lock1) ReceivedSentMessages.Add("OnReceiveCallBack");
+                lock (_receivedSentMessagesLock) ReceivedSentMessages.Add("OnReceiveCallBack");
                 // Receiving starts again after each packet; after a receive of 0 bytes (the peer
                 // has closed) or an exception the socket is closed and taken off both lists.
                 if (foundDataSize > 0)
@@ -368,7 +368,7 @@ namespace SimpleCallerCalleeByScokets
             {
                 // Errors are written to the message list instead of being thrown, because this
                 // runs on a callback thread.
-                lock (_Lock1) ReceivedSentMessages.Add(ex.Message);
+                lock (_receivedSentMessagesLock) ReceivedSentMessages.Add(ex.Message);
             }
             socket.Close();
             VisitedClients.Remove(socket);
@@ -393,8 +393,8 @@ namespace SimpleCallerCalleeByScokets
         {
             VisitedClients.ToList().ForEach(socket => SendMessageToRemote(socket, PacketType.Message, message));
         }
-        private object _Lock1 = new object();
-        private object _Lock2 = new object();
-        private object _Lock3 = new object();
+        private object _receivedSentMessagesLock = new object();
+        private object _hostedClientsLock = new object();
+        private object _visitedClientsLock = new object();
     }
 }
