@@ -22,13 +22,13 @@ namespace SimpleCallerCalleeByScokets
             switch (packetType)
             {
                 case PacketType.SelfIntroduction:
-                    var circuit = (CommunicationClient) data;
+                    var client = (CommunicationClient) data;
                     // A null host name is written as empty so the writer always gets a string.
-                    writer.Write(circuit.HostName ?? string.Empty);
-                    writer.Write(circuit.HostingPort);
-                    writer.Write(circuit.VisitingPort);
-                    writer.Write(circuit.IpAddressString);
-                    writer.Write((byte) circuit.ClientType);
+                    writer.Write(client.HostName ?? string.Empty);
+                    writer.Write(client.HostingPort);
+                    writer.Write(client.VisitingPort);
+                    writer.Write(client.IpAddressString);
+                    writer.Write((byte) client.ClientType);
                     break;
                 case PacketType.Message:
                     var message = (string) data;
