@@ -79,8 +79,7 @@ namespace SimpleCallerCalleeByScokets
                     RecieveBigData(buffer, foundDataSize, socket);
                     return expectedTotalDataSize;
                 case PacketType.Message:
-                    var message = reader.ReadString();
-                    return message;
+                    return reader.ReadString();
                 case PacketType.Error:
                     return reader.ReadString();
             }
